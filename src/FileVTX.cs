@@ -1,0 +1,181 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.IO;
+
+namespace AYPlayer
+{
+    /// <summary>
+    /// Reads VTX files: a header, zero-terminated texts, then LZH-packed register data stored
+    /// register by register, which is reordered into 16-byte frames.
+    /// </summary>
+    class FileVTX
+    {
+        public bool read(ref BinaryReader br, ref byte[] output, ref MusicInfo minfo)
+        {
+            minfo.clear();
+            try
+            {
+                int file_len = (int)br.BaseStream.Length;
+
+                // read header
+                minfo.chiptype = (ushort)(br.ReadUInt16());
+                // These are the two-byte signatures that are accepted; two of them also carry a
+                // year and three more texts.
+                if (minfo.chiptype != 22849 && minfo.chiptype != 19801 &&
+                    minfo.chiptype != 31073 && minfo.chiptype != 28025)
+                {
+                    minfo.error_string = "Wrong VTX file!";
+                    br.Close();
+                    return false;
+                }
+
+                minfo.stereo = (byte)(br.ReadByte());
+                // Only the low three bits of the stereo byte are kept.
+                minfo.stereo &= 7;
+                ushort loop_point = (ushort)(br.ReadUInt16());
+                minfo.loopFrame = loop_point;
+                minfo.freq = (uint)(br.ReadUInt32());
+                minfo.frate = (byte)(br.ReadByte());
+
+                if (minfo.chiptype == 31073 || minfo.chiptype == 28025)
+                    minfo.year = (ushort)(br.ReadUInt16());
+
+                uint music_len = (uint)(br.ReadUInt32());
+                // Guards the later 16-byte-per-frame buffer against int overflow.
+                if (music_len > int.MaxValue / 16)
+                {
+                    minfo.error_string = "Wrong VTX file!";
+                    br.Close();
+                    return false;
+                }
+
+                ASCIIEncoding asciiEncoding = new ASCIIEncoding();
+                minfo.Title = ReadNullTerminationString(br, asciiEncoding);
+                minfo.Artist = ReadNullTerminationString(br, asciiEncoding);
+
+                if (minfo.chiptype == 31073 || minfo.chiptype == 28025)
+                {
+                    minfo.Prog = ReadNullTerminationString(br, asciiEncoding);
+                    minfo.Editor = ReadNullTerminationString(br, asciiEncoding);
+                    minfo.Comments = ReadNullTerminationString(br, asciiEncoding);
+                }
+
+                int packed_len = (int)(file_len - br.BaseStream.Position);
+                byte[] packed = new byte[packed_len];
+                packed = br.ReadBytes(packed_len);
+                br.Close();
+                // Unpacked data holds 14 bytes per frame; a remainder smaller than one frame is
+                // dropped.
+                minfo.frameCount = (int)(music_len / 14);
+
+                if (output != null)
+                    output = null;
+
+                // read and unpack frames
+                output = new byte[music_len];
+                LZH lzh = new LZH();
+                // An unpacking failure only sets the error text; the method still goes on and
+                // returns true.
+                if (!lzh.LzUnpack(ref packed, 0, packed_len, ref output, (int)music_len))
+                {
+                    minfo.error_string = "Sorry, but song data unpacked incorrectly!";
+                }
+
+                MemoryStream _inMem = new MemoryStream(output);
+
+                // The 16-byte-per-frame buffer is filled from the front of the 14-byte-per-frame
+                // unpacked data.
+                output = ReadAllFrames(_inMem, minfo.frameCount, 14);
+
+                _inMem.Close();
+            }
+            catch (IOException)
+            {
+                minfo.error_string = "I/O Error!";
+                return false;
+            }
+            return true;
+        }
+
+        public bool write(ref BinaryWriter bw, ref byte[] output, ref MusicInfo minfo) { return true; }
+
+        byte[] ReadAllFrames(MemoryStream reader, int frameCount, int framesize)
+        {
+            // Output frames are 16 bytes, the size the player and writers expect; registers 14 and
+            // 15 stay 0.
+            int buffsize = 16;
+            int MaxFrame = buffsize * frameCount;
+            int rFrames = MaxFrame / buffsize;
+
+            byte[] data = new byte[MaxFrame];
+            byte[] res = new byte[MaxFrame];
+
+            // read whole array
+            data = reader.ReadBytes(reader.Position, MaxFrame);
+
+            // sort array by correct order
+            byte b;
+            for (int i = 0; i < framesize; i++)
+            {
+                int rr = rFrames * i;
+                for (int j = 0; j < rFrames; j++)
+                {
+                    // The input is one block per register, each frameCount bytes long. Example:
+                    // with 100 frames, register 2 of frame 5 is at index 205.
+                    b = data[j + rr];
+                    res[buffsize * j + i] = b;
+                }
+            }
+            return res;
+        }
+
+        static uint SwapByteOrder(UInt32 valueToSwap)
+        {
+            UInt32 original = valueToSwap;
+            UInt32 reversed = ((0x000000FF & (original >> 24)) |
+                               (0x0000FF00 & (original >> 8)) |
+                               (0x00FF0000 & (original << 8)) |
+                               (0xFF000000 & (original << 24)));
+            return reversed;
+        }
+
+        static ushort SwapByteOrder(UInt16 valueToSwap)
+        {
+            ushort original = valueToSwap;
+            int reversed = ((0x00FF & (original >> 8)) |
+                           (0xFF00 & (original << 8)));
+            return (ushort)reversed;
+        }
+
+        static string ReadNullTerminationString(BinaryReader reader, Encoding encoding)
+        {
+            byte[] PadByte = new byte[1];
+            StringBuilder str = new StringBuilder();
+
+            // A last nonzero byte of the stream is read but not added, because the Position check
+            // comes after the read.
+            while ((PadByte[0] = reader.ReadByte()) > 0
+                    && reader.BaseStream.Position < reader.BaseStream.Length)
+            {
+                str.Append(encoding.GetString(PadByte));
+            }
+
+            return str.ToString();
+        }
+
+        static string ReadNullTerminationString(MemoryStream reader, Encoding encoding)
+        {
+            byte[] PadByte = new byte[1];
+            StringBuilder str = new StringBuilder();
+
+            while ((PadByte[0] = (byte)reader.ReadByte()) > 0
+                    && reader.Position < reader.Length)
+            {
+                str.Append(encoding.GetString(PadByte));
+            }
+
+            return str.ToString();
+        }
+    }
+}
