@@ -98,7 +98,40 @@ namespace AYPlayer
             return true;
         }
 
-        public bool write(ref BinaryWriter bw, ref byte[] output, ref MusicInfo minfo) { return true; }
+        /// <summary>
+        /// Writes a VTX file with a year and five texts; the registers are stored register by
+        /// register, the reverse of ReadAllFrames, and LZH-packed.
+        /// </summary>
+        public bool write(ref BinaryWriter bw, ref byte[] output, ref MusicInfo minfo)
+        {
+            try
+            {
+                // "ym" for YM chips, else "ay"
+                bw.Write((ushort)(minfo.chiptype == 19801 || minfo.chiptype == 28025 ? 28025 : 31073));
+                bw.Write(minfo.stereo);
+                bw.Write((ushort)minfo.loopFrame);
+                bw.Write(minfo.freq);
+                bw.Write((byte)minfo.frate);
+                bw.Write(minfo.year);
+                bw.Write((uint)(minfo.frameCount * 14));
+                foreach (string text in new string[] { minfo.Title, minfo.Artist, minfo.Prog, minfo.Editor, minfo.Comments })
+                {
+                    bw.Write(text.ToCharArray());
+                    bw.Write((byte)0);
+                }
+
+                byte[] data = new byte[minfo.frameCount * 14];
+                for (int r = 0; r < 14; r++)
+                    for (int f = 0; f < minfo.frameCount; f++)
+                        data[r * minfo.frameCount + f] = output[f * 16 + r];
+                bw.Write(new LZH().LzPack(data));
+            }
+            catch (IOException)
+            {
+                return false;
+            }
+            return true;
+        }
 
         byte[] ReadAllFrames(MemoryStream reader, int frameCount, int framesize)
         {

@@ -189,6 +189,31 @@ namespace AYPlayer
         //Write YM
         public bool write(ref System.IO.BinaryWriter bw, ref byte[] output, ref MusicInfo minfo)
         {
+            try
+            {
+                Stream s = bw.BaseStream;
+                s.Write("YM6!");
+                s.Write("LeOnArD!");
+                s.Write(SwapByteOrder((uint)minfo.frameCount));  //Frames count
+                s.Write(SwapByteOrder((uint)0));                 //Song attributes: not interleaved
+                s.Write(SwapByteOrder((ushort)0));               //Digidrum count
+                s.Write(SwapByteOrder(minfo.freq));              //Clock speed
+                s.Write(SwapByteOrder((ushort)minfo.frate));     //Replayer frame rate
+                s.Write(SwapByteOrder((uint)minfo.loopFrame));   //Loop frame
+                s.Write(SwapByteOrder((ushort)0));               //Extended header size
+                s.Write(minfo.Title);
+                s.Write((byte)0);
+                s.Write(minfo.Artist);
+                s.Write((byte)0);
+                s.Write(minfo.Comments);
+                s.Write((byte)0);
+                s.Write(output, 0, minfo.frameCount * 16);
+                s.Write("End!");
+            }
+            catch (IOException)
+            {
+                return false;
+            }
             return true;
         }
         //~Write YM
