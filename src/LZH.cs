@@ -94,7 +94,7 @@ namespace AYPlayer
                 // T table: one code of no bits, standing for length 8
                 PutBits(5, 0);
                 PutBits(5, 10);
-                // C table: 256 lengths, each that code
+                // C table: 256 lengths, each the T code for 8
                 PutBits(9, 256);
                 // P table: one code of no bits
                 PutBits(4, 0);

@@ -4,8 +4,8 @@ using System.IO;
 namespace AYPlayer
 {
     /// <summary>
-    /// AYPlayer &lt;input file&gt; [&lt;output file&gt;]: shows the song info of a register dump and
-    /// saves it in the format of the output file's extension.
+    /// Shows the song info of a register dump and saves it in the format of the output file's
+    /// extension.
     /// </summary>
     class Program
     {
