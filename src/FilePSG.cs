@@ -68,7 +68,7 @@ namespace AYPlayer
 
                 if (minfo.epsg)
                 {
-                    bool int_present = false;
+                    int int_present = 0;
                     while (br.BaseStream.Position < file_len)
                     {
                         // 200 is a value that matches no marker, so a read past the end is treated
@@ -79,22 +79,22 @@ namespace AYPlayer
                         if (br.BaseStream.Position < file_len)
                             data = br.ReadByte();
 
-                        // In EPSG 255 only flags that a frame ended; the frame is written out when
+                        // In EPSG 255 only flags that a frame ended; the frames are written out when
                         // the next record arrives, so a trailing 255 with nothing after it adds no
                         // frame.
                         if (data == 255)
                         {
-                            int_present = true;
+                            int_present++;
                             continue;
                         }
 
-                        if (int_present)
+                        while (int_present > 0)
                         {
                             for (int val = 0; val < 16; val++)
                             {
                                 if (val == 13)
                                 {
-                                    // Register 13 goes out only in the frame where it changed. A
+                                    // Register 13 goes out only in the frame where it was written. A
                                     // write restarts the envelope, so repeating its value would
                                     // restart it every frame.
                                     if (env_changed)
@@ -110,7 +110,7 @@ namespace AYPlayer
                             }
 
                             minfo.frameCount++;
-                            int_present = false;
+                            int_present--;
                         }
                         // * skip
                         if (data == 254)
@@ -137,7 +137,7 @@ namespace AYPlayer
                         }
                         if (br.BaseStream.Position < file_len)
                             regN = br.ReadByte();
-                        if (data == 13 && regN != curFrame[13])
+                        if (data == 13)
                             env_changed = true;
                         // Registers 16 and up are read so the stream stays aligned, then ignored.
                         if (data < 16)
@@ -206,19 +206,20 @@ namespace AYPlayer
                                     }
                                 }
                             }
+                            else if (data == 253)
+                                break;
                             else
                             {
                                 if (br.BaseStream.Position < file_len)
                                     regN = br.ReadByte();
-                                if (data == 13 && regN != curFrame[13])
+                                if (data == 13)
                                     env_changed = true;
                                 if (data < 16)
                                     curFrame[data] = regN;
                             }
                         } while (br.BaseStream.Position < file_len);
 
-                        // 253 ends the song only when the inner loop stopped on it, which happens
-                        // only at the end of the file.
+                        // 253 ends the song.
                         if (br.BaseStream.Position >= file_len)
                         {
                             break;
@@ -279,10 +280,10 @@ namespace AYPlayer
                     for (byte i = 0; i < 16; i++)
                     {
                         // Register 13 being 255 means no change, so it never breaks a run of equal
-                        // frames.
+                        // frames; any other value is a write and always does.
                         if (i == 13 && output[frameCou * 16 + i] == 255)
                             continue;
-                        if (output[frameCou * 16 + i] != psgframe[i])
+                        if (output[frameCou * 16 + i] != psgframe[i] || i == 13)
                         {
                             same = false;
                         }
@@ -314,11 +315,12 @@ namespace AYPlayer
                             }
                         }
 
-                        // Unlike the comparison above, this loop does not skip register 13, so a
-                        // 255 here is written to the file as a value and stored in psgframe.
+                        // As in the comparison above, register 13 is written unless it is 255.
                         for (byte i = 0; i < 16; i++)
                         {
-                            if (output[frameCou * 16 + i] != psgframe[i])
+                            if (i == 13 && output[frameCou * 16 + i] == 255)
+                                continue;
+                            if (output[frameCou * 16 + i] != psgframe[i] || i == 13)
                             {
                                 bw.BaseStream.WriteByte(i);
                                 psgframe[i] = output[frameCou * 16 + i];

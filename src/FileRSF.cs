@@ -101,7 +101,7 @@ namespace AYPlayer
                                     if (br.BaseStream.Position < file_len)
                                         b = br.ReadByte();
 
-                                    if (i == 13 && b != curFrame[13])
+                                    if (i == 13)
                                         env_changed = true;
                                     curFrame[i] = b;
                                 }
@@ -194,9 +194,10 @@ namespace AYPlayer
                     bool same = true;
                     for (byte j = 0; j < 14; j++)
                     {
+                        // 255 in register 13 means no change; any other value is a write.
                         if (j == 13 && output[i * 16 + j] == 255)
                             continue;
-                        if (output[i * 16 + j] != psgframe[j])
+                        if (output[i * 16 + j] != psgframe[j] || j == 13)
                         {
                             same = false;
                         }
@@ -238,7 +239,9 @@ namespace AYPlayer
 
                         for (byte j = 0; j < 14; j++)
                         {
-                            if (output[i * 16 + j] != psgframe[j])
+                            if (j == 13 && output[i * 16 + j] == 255)
+                                continue;
+                            if (output[i * 16 + j] != psgframe[j] || j == 13)
                             {
                                 writeMask |= (UInt16)(1 << j);
                             }
@@ -249,7 +252,9 @@ namespace AYPlayer
 
                         for (byte j = 0; j < 14; j++)
                         {
-                            if (output[i * 16 + j] != psgframe[j])
+                            if (j == 13 && output[i * 16 + j] == 255)
+                                continue;
+                            if (output[i * 16 + j] != psgframe[j] || j == 13)
                             {
                                 psgframe[j] = output[i * 16 + j];
                                 bw.BaseStream.WriteByte(psgframe[j]);
@@ -296,8 +301,8 @@ namespace AYPlayer
             byte[] PadByte = new byte[1];
             StringBuilder str = new StringBuilder();
 
-            while ((PadByte[0] = reader.ReadByte()) > 0
-                    && reader.BaseStream.Position < reader.BaseStream.Length)
+            while (reader.BaseStream.Position < reader.BaseStream.Length
+                    && (PadByte[0] = reader.ReadByte()) > 0)
             {
                 str.Append(encoding.GetString(PadByte));
             }
@@ -310,8 +315,8 @@ namespace AYPlayer
             byte[] PadByte = new byte[1];
             StringBuilder str = new StringBuilder();
 
-            while ((PadByte[0] = (byte)reader.ReadByte()) > 0
-                    && reader.Position < reader.Length)
+            while (reader.Position < reader.Length
+                    && (PadByte[0] = (byte)reader.ReadByte()) > 0)
             {
                 str.Append(encoding.GetString(PadByte));
             }

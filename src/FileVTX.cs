@@ -75,11 +75,10 @@ namespace AYPlayer
                 // read and unpack frames
                 output = new byte[music_len];
                 LZH lzh = new LZH();
-                // An unpacking failure only sets the error text; the method still goes on and
-                // returns true.
                 if (!lzh.LzUnpack(ref packed, 0, packed_len, ref output, (int)music_len))
                 {
                     minfo.error_string = "Sorry, but song data unpacked incorrectly!";
+                    return false;
                 }
 
                 MemoryStream _inMem = new MemoryStream(output);
@@ -186,10 +185,8 @@ namespace AYPlayer
             byte[] PadByte = new byte[1];
             StringBuilder str = new StringBuilder();
 
-            // A last nonzero byte of the stream is read but not added, because the Position check
-            // comes after the read.
-            while ((PadByte[0] = reader.ReadByte()) > 0
-                    && reader.BaseStream.Position < reader.BaseStream.Length)
+            while (reader.BaseStream.Position < reader.BaseStream.Length
+                    && (PadByte[0] = reader.ReadByte()) > 0)
             {
                 str.Append(encoding.GetString(PadByte));
             }
@@ -202,8 +199,8 @@ namespace AYPlayer
             byte[] PadByte = new byte[1];
             StringBuilder str = new StringBuilder();
 
-            while ((PadByte[0] = (byte)reader.ReadByte()) > 0
-                    && reader.Position < reader.Length)
+            while (reader.Position < reader.Length
+                    && (PadByte[0] = (byte)reader.ReadByte()) > 0)
             {
                 str.Append(encoding.GetString(PadByte));
             }

@@ -84,6 +84,7 @@ namespace AYPlayer
                                          ref tmpBuffer, (int)pHeader.UCompSize))
                     {
                         minfo.error_string = "Sorry, but YM file unpacked incorrectly!";
+                        return false;
                     }
                     br1 = new MemoryStream(tmpBuffer); //Replace original stream to a new data stream
                 }
@@ -266,7 +267,7 @@ namespace AYPlayer
         {
             byte[] bytes = new byte[1];
             StringBuilder output = new StringBuilder();
-            while ((bytes[0] = reader.ReadByte()) > 0 && reader.BaseStream.Position < reader.BaseStream.Length)
+            while (reader.BaseStream.Position < reader.BaseStream.Length && (bytes[0] = reader.ReadByte()) > 0)
             {
                 output.Append(encoding.GetString(bytes));
             }
@@ -276,7 +277,7 @@ namespace AYPlayer
         {
             byte[] bytes = new byte[1];
             StringBuilder output = new StringBuilder();
-            while ((bytes[0] = (byte)reader.ReadByte()) > 0 && reader.Position < reader.Length)
+            while (reader.Position < reader.Length && (bytes[0] = (byte)reader.ReadByte()) > 0)
             {
                 output.Append(encoding.GetString(bytes));
             }

@@ -238,10 +238,8 @@ namespace AYPlayer
             byte[] PadByte = new byte[1];
             StringBuilder str = new StringBuilder();
 
-            // The length check is made after the byte is taken, so a last nonzero byte of the
-            // stream is read but not appended.
-            while ((PadByte[0] = reader.ReadByte()) > 0
-                    && reader.BaseStream.Position < reader.BaseStream.Length)
+            while (reader.BaseStream.Position < reader.BaseStream.Length
+                    && (PadByte[0] = reader.ReadByte()) > 0)
             {
                 str.Append(encoding.GetString(PadByte));
             }
@@ -254,10 +252,9 @@ namespace AYPlayer
             byte[] PadByte = new byte[1];
             StringBuilder str = new StringBuilder();
 
-            // ReadByte returns -1 at the end, which the byte cast turns into 255; the Position
-            // check is what stops the loop.
-            while ((PadByte[0] = (byte)reader.ReadByte()) > 0
-                    && reader.Position < reader.Length)
+            // The Position check comes first, so the end of the stream is never read.
+            while (reader.Position < reader.Length
+                    && (PadByte[0] = (byte)reader.ReadByte()) > 0)
             {
                 str.Append(encoding.GetString(PadByte));
             }
