@@ -31,7 +31,7 @@ namespace AYPlayer
                 }
 
                 // skip Version
-                byte reg = br.ReadByte();
+                br.ReadByte();
 
                 minfo.frate = br.ReadByte();
 
@@ -95,8 +95,7 @@ namespace AYPlayer
                             // follows. Only registers 0 to 13 exist, so 14 and 15 stay 0.
                             for (byte i = 0; i < (16 - 2); i++)
                             {
-                                ushort test = (ushort)(mask & (1 << i));
-                                if (test > 0)
+                                if ((mask & (1 << i)) != 0)
                                 {
                                     if (br.BaseStream.Position < file_len)
                                         b = br.ReadByte();

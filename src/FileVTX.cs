@@ -19,7 +19,7 @@ namespace AYPlayer
                 int file_len = (int)br.BaseStream.Length;
 
                 // read header
-                minfo.chiptype = (ushort)(br.ReadUInt16());
+                minfo.chiptype = br.ReadUInt16();
                 // These are the two-byte signatures that are accepted; two of them also carry a
                 // year and three more texts.
                 if (minfo.chiptype != 22849 && minfo.chiptype != 19801 &&
@@ -30,18 +30,17 @@ namespace AYPlayer
                     return false;
                 }
 
-                minfo.stereo = (byte)(br.ReadByte());
+                minfo.stereo = br.ReadByte();
                 // Only the low three bits of the stereo byte are kept.
                 minfo.stereo &= 7;
-                ushort loop_point = (ushort)(br.ReadUInt16());
-                minfo.loopFrame = loop_point;
-                minfo.freq = (uint)(br.ReadUInt32());
-                minfo.frate = (byte)(br.ReadByte());
+                minfo.loopFrame = br.ReadUInt16();
+                minfo.freq = br.ReadUInt32();
+                minfo.frate = br.ReadByte();
 
                 if (minfo.chiptype == 31073 || minfo.chiptype == 28025)
-                    minfo.year = (ushort)(br.ReadUInt16());
+                    minfo.year = br.ReadUInt16();
 
-                uint music_len = (uint)(br.ReadUInt32());
+                uint music_len = br.ReadUInt32();
                 // Guards the later 16-byte-per-frame buffer against int overflow.
                 if (music_len > int.MaxValue / 16)
                 {
@@ -62,8 +61,7 @@ namespace AYPlayer
                 }
 
                 int packed_len = (int)(file_len - br.BaseStream.Position);
-                byte[] packed = new byte[packed_len];
-                packed = br.ReadBytes(packed_len);
+                byte[] packed = br.ReadBytes(packed_len);
                 br.Close();
                 // Unpacked data holds 14 bytes per frame; a remainder smaller than one frame is
                 // dropped.
@@ -138,25 +136,20 @@ namespace AYPlayer
             // 15 stay 0.
             int buffsize = 16;
             int MaxFrame = buffsize * frameCount;
-            int rFrames = MaxFrame / buffsize;
-
-            byte[] data = new byte[MaxFrame];
             byte[] res = new byte[MaxFrame];
 
             // read whole array
-            data = reader.ReadBytes(reader.Position, MaxFrame);
+            byte[] data = reader.ReadBytes(reader.Position, MaxFrame);
 
             // sort array by correct order
-            byte b;
             for (int i = 0; i < framesize; i++)
             {
-                int rr = rFrames * i;
-                for (int j = 0; j < rFrames; j++)
+                int rr = frameCount * i;
+                for (int j = 0; j < frameCount; j++)
                 {
                     // The input is one block per register, each frameCount bytes long. Example:
                     // with 100 frames, register 2 of frame 5 is at index 205.
-                    b = data[j + rr];
-                    res[buffsize * j + i] = b;
+                    res[buffsize * j + i] = data[j + rr];
                 }
             }
             return res;

@@ -21,7 +21,6 @@ namespace AYPlayer
 
                 //IsLhArc YM-file
                 LZH_Header pHeader;
-                pHeader.Method = new byte[5];
                 pHeader.HSize = (byte)(br1.ReadByte());
                 pHeader.ChkSum = (byte)br1.ReadByte();
                 pHeader.Method = br1.ReadBytes(br1.Position, 5);
@@ -121,9 +120,9 @@ namespace AYPlayer
                         return false;
                     }
                     //Read SongInfo structure
-                    minfo.frameCount = (int)(SwapByteOrder(br1.ReadUInt(br1.Position)));  //Frames count
-                    minfo.songattr = (int)(SwapByteOrder(br1.ReadUInt(br1.Position)));    //Song attributes
-                    minfo.dsamples = (SwapByteOrder(br1.ReadUShort(br1.Position)));       //Digidrum count
+                    minfo.frameCount = (int)SwapByteOrder(br1.ReadUInt(br1.Position));  //Frames count
+                    minfo.songattr = (int)SwapByteOrder(br1.ReadUInt(br1.Position));    //Song attributes
+                    minfo.dsamples = SwapByteOrder(br1.ReadUShort(br1.Position));       //Digidrum count
 
                     if (minfo.FileType == "YM4")
                     {
@@ -172,7 +171,6 @@ namespace AYPlayer
                     }
                     else
                     {
-                        output = new byte[minfo.frameCount * 16];
                         output = br1.ReadBytes(br1.Position, minfo.frameCount * 16);
                     }
                 }
@@ -223,19 +221,15 @@ namespace AYPlayer
         private byte[] ReadAllFrames(MemoryStream reader, int frameCount, int framesize)
         {
             int totalLength = 16 * frameCount;
-            int segmentSize = totalLength / 16;
-            byte[] inBuf = new byte[totalLength];
             byte[] outBuf = new byte[totalLength];
-            inBuf = reader.ReadBytes(reader.Position, totalLength);
+            byte[] inBuf = reader.ReadBytes(reader.Position, totalLength);
 
-            byte b;
             for (int j = 0; j < framesize; j++)
             {
-                int rOffset = segmentSize * j;
-                for (int i = 0; i < segmentSize; i++)
+                int rOffset = frameCount * j;
+                for (int i = 0; i < frameCount; i++)
                 {
-                    b = inBuf[i + rOffset];
-                    outBuf[16 * i + j] = b;
+                    outBuf[16 * i + j] = inBuf[i + rOffset];
                 }
             }
             return outBuf;
@@ -245,20 +239,20 @@ namespace AYPlayer
         //Little/Big endian codecs
         private static uint SwapByteOrder(uint valueToSwap)
         {
-            uint s = (uint)valueToSwap;
-            uint t = (uint)(
+            uint s = valueToSwap;
+            uint t =
                 (0x000000FF & (s >> 24)) |
                 (0x0000FF00 & (s >> 8)) |
                 (0x00FF0000 & (s << 8)) |
-                (0xFF000000 & (s << 24)));
+                (0xFF000000 & (s << 24));
             return t;
         }
         private static ushort SwapByteOrder(ushort valueToSwap)
         {
-            ushort s = (ushort)valueToSwap;
-            int t = (int)(
+            ushort s = valueToSwap;
+            int t =
                 (0x000000FF & (s >> 8)) |
-                (0x0000FF00 & (s << 8)));
+                (0x0000FF00 & (s << 8));
             return (ushort)t;
         }
         //~endian

@@ -17,7 +17,6 @@ namespace AYPlayer
                 {
                     output = null;
                 }
-                output = new byte[Size];
 
                 output = br.ReadBytes(Size);          //Copy file to registry
                 minfo.frameCount = Size / 16;
