@@ -74,7 +74,7 @@ namespace AYPlayer
                         // 200 is a value that matches no marker, so a read past the end is treated
                         // as a plain register write.
                         byte data = 200;
-                        byte regN = 0;
+                        byte value = 0;
 
                         if (br.BaseStream.Position < file_len)
                             data = br.ReadByte();
@@ -90,23 +90,23 @@ namespace AYPlayer
 
                         while (int_present > 0)
                         {
-                            for (int val = 0; val < 16; val++)
+                            for (int reg = 0; reg < 16; reg++)
                             {
-                                if (val == 13)
+                                if (reg == 13)
                                 {
                                     // Register 13 goes out only in the frame where it was written. A
                                     // write restarts the envelope, so repeating its value would
                                     // restart it every frame.
                                     if (env_changed)
                                     {
-                                        music.Add(curFrame[val]);
+                                        music.Add(curFrame[reg]);
                                         env_changed = false;
                                     }
                                     else
                                         music.Add(255);
                                 }
                                 else
-                                    music.Add(curFrame[val]);
+                                    music.Add(curFrame[reg]);
                             }
 
                             minfo.frameCount++;
@@ -116,19 +116,19 @@ namespace AYPlayer
                         if (data == 254)
                         {
                             if (br.BaseStream.Position < file_len)
-                                regN = br.ReadByte();
-                            if (regN > 0)
+                                value = br.ReadByte();
+                            if (value > 0)
                             {
                                 // One skip count stands for four empty frames, e.g. 254 followed
                                 // by 3 adds 12 repeats of the current registers.
-                                for (int cou = 0; cou < (regN * 4); cou++)
+                                for (int cou = 0; cou < (value * 4); cou++)
                                 {
-                                    for (int val = 0; val < 16; val++)
+                                    for (int reg = 0; reg < 16; reg++)
                                     {
-                                        if (val == 13)
+                                        if (reg == 13)
                                             music.Add(255);
                                         else
-                                            music.Add(curFrame[val]);
+                                            music.Add(curFrame[reg]);
                                     }
                                     minfo.frameCount++;
                                 }
@@ -136,12 +136,12 @@ namespace AYPlayer
                             continue;
                         }
                         if (br.BaseStream.Position < file_len)
-                            regN = br.ReadByte();
+                            value = br.ReadByte();
                         if (data == 13)
                             env_changed = true;
                         // Registers 16 and up are read so the stream stays aligned, then ignored.
                         if (data < 16)
-                            curFrame[data] = regN;
+                            curFrame[data] = value;
 
                         // skip next 3 bytes to next position
                         if (br.BaseStream.Position < file_len)
@@ -158,7 +158,7 @@ namespace AYPlayer
                     while (br.BaseStream.Position < file_len)
                     {
                         byte data = 200;
-                        byte regN = 0;
+                        byte value = 0;
 
                         do
                         {
@@ -168,20 +168,20 @@ namespace AYPlayer
                             // In plain PSG each 255 ends a frame straight away.
                             if (data == 255)
                             {
-                                for (int val = 0; val < 16; val++)
+                                for (int reg = 0; reg < 16; reg++)
                                 {
-                                    if (val == 13)
+                                    if (reg == 13)
                                     {
                                         if (env_changed)
                                         {
-                                            music.Add(curFrame[val]);
+                                            music.Add(curFrame[reg]);
                                             env_changed = false;
                                         }
                                         else
                                             music.Add(255);
                                     }
                                     else
-                                        music.Add(curFrame[val]);
+                                        music.Add(curFrame[reg]);
                                 }
 
                                 minfo.frameCount += 1;
@@ -190,17 +190,17 @@ namespace AYPlayer
                             else if (data == 254)
                             {
                                 if (br.BaseStream.Position < file_len)
-                                    regN = br.ReadByte();
-                                if (regN > 0)
+                                    value = br.ReadByte();
+                                if (value > 0)
                                 {
-                                    for (int cou = 0; cou < (regN * 4); cou++)
+                                    for (int cou = 0; cou < (value * 4); cou++)
                                     {
-                                        for (int val = 0; val < 16; val++)
+                                        for (int reg = 0; reg < 16; reg++)
                                         {
-                                            if (val == 13)
+                                            if (reg == 13)
                                                 music.Add(255);
                                             else
-                                                music.Add(curFrame[val]);
+                                                music.Add(curFrame[reg]);
                                         }
                                         minfo.frameCount += 1;
                                     }
@@ -211,11 +211,11 @@ namespace AYPlayer
                             else
                             {
                                 if (br.BaseStream.Position < file_len)
-                                    regN = br.ReadByte();
+                                    value = br.ReadByte();
                                 if (data == 13)
                                     env_changed = true;
                                 if (data < 16)
-                                    curFrame[data] = regN;
+                                    curFrame[data] = value;
                             }
                         } while (br.BaseStream.Position < file_len);
 

@@ -53,32 +53,32 @@ namespace AYPlayer
                 List<byte> music = new List<byte>();
                 while (br.BaseStream.Position < file_len)
                 {
-                    byte a = 0xC8;
-                    byte b = 0x00;
+                    byte data = 0xC8;
+                    byte value = 0x00;
                     do
                     {
-                        a = br.ReadByte();
+                        data = br.ReadByte();
                         // 253, 254 and 255 repeat the current frame 2, 16 and 1 times per count.
                         // Example: 254 03 gives 48 frames; a plain 255 has no count byte.
-                        if (a >= 0xfd)
+                        if (data >= 0xfd)
                         {
                             int rep = 1;
-                            if (a == 0xfd)
+                            if (data == 0xfd)
                                 rep = 2;
-                            if (a == 0xfe)
+                            if (data == 0xfe)
                                 rep = 16;
-                            b = 1;
-                            if (a != 0xff && br.BaseStream.Position < file_len)
-                                b = br.ReadByte();
+                            value = 1;
+                            if (data != 0xff && br.BaseStream.Position < file_len)
+                                value = br.ReadByte();
 
-                            for (int c = 0; c < (b * rep); c++)
+                            for (int c = 0; c < (value * rep); c++)
                             {
-                                for (int val = 0; val < 16; val++)
+                                for (int reg = 0; reg < 16; reg++)
                                 {
-                                    if (val == 13)
+                                    if (reg == 13)
                                         music.Add(255);
                                     else
-                                        music.Add(curFrame[val]);
+                                        music.Add(curFrame[reg]);
                                 }
                                 endFrame++;
                             }
@@ -89,8 +89,8 @@ namespace AYPlayer
                             // dropped.
                             if (br.BaseStream.Position >= file_len)
                                 break;
-                            ushort extraBits = br.ReadByte();
-                            ushort mask = (ushort)(extraBits + a * 0x100);
+                            ushort lowByte = br.ReadByte();
+                            ushort mask = (ushort)(lowByte + data * 0x100);
                             // Bit i of the big-endian mask (first byte high) says register i
                             // follows. Only registers 0 to 13 exist, so 14 and 15 stay 0.
                             for (byte i = 0; i < (16 - 2); i++)
@@ -98,11 +98,11 @@ namespace AYPlayer
                                 if ((mask & (1 << i)) != 0)
                                 {
                                     if (br.BaseStream.Position < file_len)
-                                        b = br.ReadByte();
+                                        value = br.ReadByte();
 
                                     if (i == 13)
                                         env_changed = true;
-                                    curFrame[i] = b;
+                                    curFrame[i] = value;
                                 }
                             }
 

@@ -79,13 +79,13 @@ namespace AYPlayer
                     return false;
                 }
 
-                MemoryStream _inMem = new MemoryStream(output);
+                MemoryStream unpacked = new MemoryStream(output);
 
                 // The 16-byte-per-frame buffer is filled from the front of the 14-byte-per-frame
                 // unpacked data.
-                output = ReadAllFrames(_inMem, minfo.frameCount, 14);
+                output = ReadAllFrames(unpacked, minfo.frameCount, 14);
 
-                _inMem.Close();
+                unpacked.Close();
             }
             catch (IOException)
             {
@@ -135,21 +135,21 @@ namespace AYPlayer
             // Output frames are 16 bytes, the size the player and writers expect; registers 14 and
             // 15 stay 0.
             int buffsize = 16;
-            int MaxFrame = buffsize * frameCount;
-            byte[] res = new byte[MaxFrame];
+            int totalLength = buffsize * frameCount;
+            byte[] res = new byte[totalLength];
 
             // read whole array
-            byte[] data = reader.ReadBytes(reader.Position, MaxFrame);
+            byte[] data = reader.ReadBytes(reader.Position, totalLength);
 
             // sort array by correct order
             for (int i = 0; i < framesize; i++)
             {
-                int rr = frameCount * i;
+                int rOffset = frameCount * i;
                 for (int j = 0; j < frameCount; j++)
                 {
                     // The input is one block per register, each frameCount bytes long. Example:
                     // with 100 frames, register 2 of frame 5 is at index 205.
-                    res[buffsize * j + i] = data[j + rr];
+                    res[buffsize * j + i] = data[j + rOffset];
                 }
             }
             return res;

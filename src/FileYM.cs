@@ -68,7 +68,7 @@ namespace AYPlayer
                         return false;
                     }
 
-                    LZH a1 = new LZH();
+                    LZH lzh = new LZH();
                     byte[] tmpBuffer;
                     try
                     {
@@ -79,7 +79,7 @@ namespace AYPlayer
                         minfo.error_string = "Packed YM file is too large to unpack!";
                         return false;
                     }
-                    if (!a1.LzUnpack(ref buffer, (pHeader.HSize + 2), (int)pHeader.CompSize,
+                    if (!lzh.LzUnpack(ref buffer, (pHeader.HSize + 2), (int)pHeader.CompSize,
                                          ref tmpBuffer, (int)pHeader.UCompSize))
                     {
                         minfo.error_string = "Sorry, but YM file unpacked incorrectly!";
@@ -143,8 +143,8 @@ namespace AYPlayer
                     {
                         for (int i = 0; i < minfo.dsamples; i++)
                         {
-                            uint z = SwapByteOrder(br1.ReadUInt(br1.Position));
-                            br1.Position += z;
+                            uint sampleSize = SwapByteOrder(br1.ReadUInt(br1.Position));
+                            br1.Position += sampleSize;
                         }
                     }
 
